@@ -100,12 +100,13 @@ namespace DRAVEVIO.Robotics.Tps.SDK
             {
                 Visible = false;
                 base.OnLoad(e);
-                // CodeBase is a URI, so the directory part keeps the "file:" scheme prefix that
-                // the next lines strip before resolving a full path. Plug-in file names in
-                // CreateItem are appended straight after the trailing backslash.
+                // CodeBase is a URI, so the directory part keeps the "file:" scheme prefix, followed
+                // by a backslash before the drive on Windows ("file:\C:\...") and by the root slash
+                // under Mono ("file:/..."). The next lines strip the prefix and that backslash only.
+                // Plug-in file names in CreateItem are appended straight after the trailing backslash.
                 _optionsDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\";
                 if (_optionsDir.StartsWith("file:"))
-                    _optionsDir = _optionsDir.Remove(0, 6);
+                    _optionsDir = _optionsDir.Remove(0, 5).TrimStart('\\');
                 _optionsDir = Path.GetFullPath(_optionsDir);
                 // Notifies the Control-Unit
                 _stubChannel.SendMessage(1030, _stubChannel.Hwnd, IntPtr.Zero);
