@@ -1,6 +1,5 @@
 // Stand-in for the pendant's DRAVEVIO.Robotics.Tps.Taf library (the view interfaces and the message
 // reflector), which can't be had here: only the members the container and its views call.
-using System;
 using System.Collections;
 
 namespace DRAVEVIO.Robotics.Tps.Taf
