@@ -161,7 +161,7 @@ namespace DRAVEVIO.Robotics.Tps.SDK
                 data.Control.Visible = bShow;
                 if (bShow)
                     _actControl = data;
-                else
+                else if (ReferenceEquals(_actControl, data))
                     _actControl = null;
             }
             catch (Exception ex)

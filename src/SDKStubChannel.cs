@@ -208,13 +208,14 @@ namespace DRAVEVIO.Robotics.Tps.SDK
         {
             try
             {
-                // _ackData is replaced outside the lock, so concurrent callers overwrite each
-                // other's pending state. The loop below pumps messages with DoEvents so the
+                // _ackData is replaced inside the lock, so a caller on another thread waits until
+                // the pending wait has ended; a call reentered through DoEvents on this thread
+                // still replaces it. The loop below pumps messages with DoEvents so the
                 // WinForms timer and the WndProc acknowledgement can run on this same thread while
                 // it waits.
-                _ackData = new AckData(msg);
                 lock (this)
                 {
+                    _ackData = new AckData(msg);
                     this._ackTimeOut.Enabled = true;
                     ChannelWrapper.PostMessage(_proxyChannelHandle, msg, wParam, lParam);
                     while (!_ackData.Received)

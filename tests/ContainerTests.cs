@@ -155,6 +155,11 @@ namespace Tests
             Send("hide 1", "1031 1026 0");
             Assert.Equal(new[] { "Install", "Activate", "Deactivate" }, first.Calls);
             Assert.Equal(-640, Container.Left);
+            // Hiding a view that is not the active one keeps the active one.
+            Send("show 1", "1031 1026 0");
+            Send("hide 2", "1031 1026 0");
+            Send("show 2", "1031 1026 0");
+            Assert.False(first.Visible);
         }
 
         [Fact]
