@@ -289,14 +289,13 @@ namespace DRAVEVIO.Robotics.Tps.SDK
                     }
                     else // hide this
                     {
-                        // Despite its name, bHide is true while any view is still visible. The
-                        // container is hidden only when none is.
-                        bool bHide = false;
+                        // The container is hidden only when no view is still visible.
+                        bool bActive = false;
                         foreach (UserControlData dataControl in _controls.Values)
                         {
-                            bHide |= dataControl.Visible;
+                            bActive |= dataControl.Visible;
                         }
-                        if (!bHide) // hide the container
+                        if (!bActive) // hide the container
                         {
                             HideMe();
                         }
@@ -493,10 +492,9 @@ namespace DRAVEVIO.Robotics.Tps.SDK
                     }
                     if (message.Message == "Show")
                     {
-                        int wParam = 1;
-                        // Message 1043 reports a message-box change: wParam 1 means shown and 0
-                        // means hidden, and lParam carries the view ID.
-                        _stubChannel.SendMessage(1043, (IntPtr)view, (IntPtr)wParam);
+                        // Message 1043 reports a message-box change: wParam carries the view ID,
+                        // and lParam 1 means shown and 0 means hidden.
+                        _stubChannel.SendMessage(1043, (IntPtr)view, (IntPtr)1);
 
                     }
                     else if (message.Message == "Hide")
