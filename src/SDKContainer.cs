@@ -147,8 +147,7 @@ namespace DRAVEVIO.Robotics.Tps.SDK
                 }
                 if (bActivate)
                 {
-                    ITpsViewActivation iTpsViewActivation;
-                    iTpsViewActivation = data.Control as ITpsViewActivation;
+                    ITpsViewActivation iTpsViewActivation = data.Control as ITpsViewActivation;
                     if (iTpsViewActivation != null)
                     {
                         if (bShow)
@@ -183,8 +182,7 @@ namespace DRAVEVIO.Robotics.Tps.SDK
                     this.Controls.Remove(data.Control);
                     ShowItemEx(data, false, false);
                     _controls.Remove(viewID);
-                    ITpsViewSetup iTpsViewSetup;
-                    iTpsViewSetup = data.Control as ITpsViewSetup;
+                    ITpsViewSetup iTpsViewSetup = data.Control as ITpsViewSetup;
                     if (iTpsViewSetup != null)
                         iTpsViewSetup.Uninstall();
                     data.Control.Dispose();
@@ -222,8 +220,7 @@ namespace DRAVEVIO.Robotics.Tps.SDK
                         data.Control = control;
                         _controls.Add(viewID, data);
 
-                        ITpsViewSetup iTpsViewSetup;
-                        iTpsViewSetup = control as ITpsViewSetup;
+                        ITpsViewSetup iTpsViewSetup = control as ITpsViewSetup;
                         if (iTpsViewSetup != null)
                             iTpsViewSetup.Install(null, null);
 
@@ -234,7 +231,7 @@ namespace DRAVEVIO.Robotics.Tps.SDK
                     {
                         // close the container if the first item couldn't be created or displayed, so that the unmanaged part
                         // removes it from the TabControl
-                        if (this.Controls.Count == 0 || (this.Controls.Count == 1 && bAdded != false))
+                        if (this.Controls.Count == 0 || (this.Controls.Count == 1 && bAdded))
                         {
                             _stubChannel._resultState = String.Format("CreateItem failed. Exception: {0}", ex.ToString());
                             this.Close();
@@ -408,11 +405,7 @@ namespace DRAVEVIO.Robotics.Tps.SDK
 		{
             try
             {
-                string []h = new string[3];
-                h[0]=s1;
-                h[1]=s2;
-                h[2]=s3;
-                SDKContainer.Main(h);
+                SDKContainer.Main(s1, s2, s3);
             }
             catch (Exception ex)
             {

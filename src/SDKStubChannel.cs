@@ -68,10 +68,9 @@ namespace DRAVEVIO.Robotics.Tps.SDK
             try
             {
                 _ackTimeOut.Enabled = false;
-                int errVal = -1;
                 // On timeout, the waiting SendMessage returns -1 instead of blocking forever. The
                 // Interval is 4000 ms.
-                _ackData.Result = (IntPtr)errVal;
+                _ackData.Result = (IntPtr)(-1);
                 _ackData.Received = true;
             }
             catch (Exception ex)
